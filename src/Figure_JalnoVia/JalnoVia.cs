@@ -86,10 +86,10 @@ namespace Figure_JalnoVia
 
         public int UpdateRes(string fileID, string fileName)
         {
-            Upload.CurFileId = fileID;
-            if (Upload.WriteFile(fileName, ".gf", true))
+            Upload_Aliyun.CurFileId = fileID;
+            if (Upload_Aliyun.WriteFile(fileName, ".gf", true))
             {
-                Upload.WriteData();
+                Upload_Aliyun.WriteData();
                 return 1;
             }else return 0;
         }
@@ -137,6 +137,11 @@ namespace Figure_JalnoVia
 
         public void OpenHome()
         {
+            // Mono's shell-execute of a URL never reaches xdg-open (6.8), so it is asked directly there.
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+                System.Diagnostics.Process.Start("xdg-open", cookie.server);
+            else
+                System.Diagnostics.Process.Start(cookie.server);
         }
 
         private int initCookie()

@@ -20,13 +20,13 @@ namespace Figure_JalnoVia.SELTERIO.FigureCloud
                 System.IO.FileStream file = new System.IO.FileStream(filepath, System.IO.FileMode.Open,FileAccess.Read, System.IO.FileShare.ReadWrite);
                 byte[] md5val = hash.ComputeHash(file);
                 file.Close();
-                // BitConverter gives uppercase hex pairs joined by dashes, so after stripping
-                // dashes the match is case-sensitive: a lowercase expected code never matches.
+                // BitConverter gives uppercase hex pairs joined by dashes; the expected code may be
+                // written in either case.
                 String s = System.BitConverter.ToString(md5val);
                 s = s.Replace("-", "");
 
                 String s1 = code;
-                if (s1 == s)
+                if (string.Equals(s1, s, StringComparison.OrdinalIgnoreCase))
                 {
                     Result = true;
                     return Result;

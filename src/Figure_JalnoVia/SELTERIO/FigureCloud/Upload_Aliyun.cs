@@ -21,7 +21,7 @@ namespace Figure_JalnoVia.SELTERIO.FigureCloud
 
         public static bool WriteFile(string fileSrc, string format = ".gf", bool uploadThumb = true)
         {
-            DsAliyunSDK aliSdk = null;
+            DsOBSSDK aliSdk = null;
             string errMsg = string.Empty;
 
             try
@@ -47,11 +47,11 @@ namespace Figure_JalnoVia.SELTERIO.FigureCloud
                 // ".thumb".
                 string fileSrcThumb = fileSrc.Substring(0, lastPos + 1) + CurFileId + ".thumb";
 
-                aliSdk = new DsAliyunSDK(ossHost, url);
+                aliSdk = new DsOBSSDK(ossHost, url);
 
                 aliSdk.CookieInfo = JalnoVia.cookie.WebCookie;
-                aliSdk.BucketName = bucketName;
-                aliSdk.OSSAccessKeyId = ossAccessKeyId;
+                aliSdk.OBSBucketName = bucketName;
+                aliSdk.OBSAccessKeyId = ossAccessKeyId;
 
                 if (!aliSdk.uploadFile(fileSrc, targetObject, null, ref errMsg))
                 {
@@ -117,17 +117,17 @@ namespace Figure_JalnoVia.SELTERIO.FigureCloud
                 }
 
                 Json.Node_Object retObj = Json.Parse(backContent) as Json.Node_Object;
-                // A reply with success false ends here quietly: no message box is shown and no
-                // thumbnail is uploaded.
+                // A reply with success false shows the platform's refusal; no thumbnail is uploaded.
                 if (retObj["success"].AsBool() == false)
                 {
                     string str = (string)(retObj["info"] as Json.Node_ValueString);
+                    MessageBox.Show("更新备课或资源出错: " + str);
                     return false;
                 }
 
                 #region  Thumb
 
-                DsAliyunSDK aliSdk = null;
+                DsOBSSDK aliSdk = null;
                 string errMsg2 = string.Empty;
                 try
                 {
@@ -144,11 +144,11 @@ namespace Figure_JalnoVia.SELTERIO.FigureCloud
                     // beside the source file, as it is in WriteFile.
                     string fileThumb = Program.tempPath + "\\" + CurFileId + ".thumb";
 
-                    aliSdk = new DsAliyunSDK(ossHost, url2);
+                    aliSdk = new DsOBSSDK(ossHost, url2);
 
                     aliSdk.CookieInfo = JalnoVia.cookie.WebCookie;
-                    aliSdk.BucketName = bucketName;
-                    aliSdk.OSSAccessKeyId = ossAccessKeyId;
+                    aliSdk.OBSBucketName = bucketName;
+                    aliSdk.OBSAccessKeyId = ossAccessKeyId;
 
                     if (!aliSdk.uploadFile(fileThumb, targetObject, null, ref errMsg2))
                     {

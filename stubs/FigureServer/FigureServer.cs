@@ -1,0 +1,301 @@
+// Stand-in for the figure platform server and its object storage, which can't be had here.
+// HttpListener on 127.0.0.1: login (known users below; the password must be an RSA block, which
+// this stand-in has no private key to open), getOssInfo, getSignature (an HMAC-SHA1 of the
+// string-to-sign, checked again on every storage request), object PUT/GET and multipart upload,
+// the resource records (new and secondaryUpdateResOrBeike), and plain files from a folder.
+// On start it writes the registry values the plug-in reads, pointing at itself.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading;
+using System.Xml;
+using Microsoft.Win32;
+
+public class FigureServer
+{
+    public const string Bucket = "figure";
+    public const string AccessKeyId = "FIGURESTANDIN";
+    // user name -> person name
+    public static readonly Dictionary<string, string> Users = new Dictionary<string, string>
+    {
+        { "teacher", "王老师" },
+        { "student", "李同学" }
+    };
+
+    public readonly Dictionary<string, byte[]> Objects = new Dictionary<string, byte[]>();
+    public readonly Dictionary<string, Dictionary<string, string>> Resources = new Dictionary<string, Dictionary<string, string>>();
+    public string Url { get { return "http://127.0.0.1:" + port; } }
+
+    private readonly Dictionary<string, string> tokens = new Dictionary<string, string>();
+    private readonly Dictionary<string, SortedDictionary<int, byte[]>> uploads = new Dictionary<string, SortedDictionary<int, byte[]>>();
+    private readonly byte[] secret = Guid.NewGuid().ToByteArray();
+    private readonly HttpListener listener = new HttpListener();
+    private readonly int port;
+    private readonly string filesDir;
+    private int nextResourceId = 1001;
+
+    public static void Main(string[] args)
+    {
+        FigureServer server = new FigureServer(args.Length > 0 ? int.Parse(args[0]) : 8080, args.Length > 1 ? args[1] : "files");
+        server.Start();
+        Console.WriteLine("FigureServer on " + server.Url + ", resource 1001 held; Ctrl+C stops it");
+        Thread.Sleep(Timeout.Infinite);
+    }
+
+    public FigureServer(int port, string filesDir)
+    {
+        this.port = port;
+        this.filesDir = filesDir;
+        Resources["1001"] = new Dictionary<string, string> { { "resource_title", "示例资源" } };
+    }
+
+    public void Start()
+    {
+        using (RegistryKey key = Registry.LocalMachine.CreateSubKey("SOFTWARE\\Figure\\Server"))
+            key.SetValue("url", Url);
+        using (RegistryKey key = Registry.LocalMachine.CreateSubKey("SOFTWARE\\Figure\\oss"))
+        {
+            key.SetValue("Host", Url + "/" + Bucket);
+            key.SetValue("BucketName", Bucket);
+            key.SetValue("OSSAccessKeyId", AccessKeyId);
+            key.SetValue("materialDownPath", "material/");
+            key.SetValue("thumbDownPath", "thumb/");
+        }
+        listener.Prefixes.Add(Url + "/");
+        listener.Start();
+        new Thread(() =>
+        {
+            while (listener.IsListening)
+            {
+                HttpListenerContext context;
+                try { context = listener.GetContext(); }
+                catch (Exception) { return; }
+                ThreadPool.QueueUserWorkItem(_ => Handle(context));
+            }
+        }) { IsBackground = true }.Start();
+    }
+
+    public void Stop()
+    {
+        listener.Close();
+    }
+
+    private void Handle(HttpListenerContext context)
+    {
+        HttpListenerRequest request = context.Request;
+        HttpListenerResponse response = context.Response;
+        byte[] body;
+        using (MemoryStream buffer = new MemoryStream())
+        {
+            request.InputStream.CopyTo(buffer);
+            body = buffer.ToArray();
+        }
+        int status = 200;
+        string reply = "";
+        try
+        {
+            lock (this)
+            {
+                string path = Uri.UnescapeDataString(request.Url.AbsolutePath);
+                if (path.StartsWith("/" + Bucket + "/"))
+                    reply = Storage(request, response, path, body, ref status);
+                else if (path.StartsWith("/files/"))
+                {
+                    string file = Path.Combine(filesDir, Path.GetFileName(path));
+                    if (File.Exists(file)) { Send(response, 200, File.ReadAllBytes(file)); return; }
+                    status = 404;
+                }
+                else if (path == "/evredor_yy/ypt/login/userLogin")
+                    reply = Login(Form(body));
+                // getOssInfo is asked before the client has set its cookie: it needs none.
+                else if (Person(request) == null && path != "/evredor_yy/uploadres/getOssInfo")
+                    status = 401;
+                else
+                    reply = Platform(request, response, path, body, ref status);
+            }
+        }
+        catch (Exception ex)
+        {
+            status = 500;
+            reply = ex.Message;
+        }
+        if (reply != null)
+            Send(response, status, Encoding.UTF8.GetBytes(reply));
+    }
+
+    private static void Send(HttpListenerResponse response, int status, byte[] data)
+    {
+        response.StatusCode = status;
+        response.ContentLength64 = data.Length;
+        response.OutputStream.Write(data, 0, data.Length);
+        response.Close();
+    }
+
+    private string Login(Dictionary<string, string> form)
+    {
+        string user = Value(form, "user");
+        if (!Users.ContainsKey(user))
+            return Reply(false, "用户不存在");
+        byte[] block;
+        try { block = Convert.FromBase64String(Value(form, "pwd")); }
+        catch (FormatException) { block = new byte[0]; }
+        if (block.Length != 128)
+            return Reply(false, "密码格式错误");
+        string token = Guid.NewGuid().ToString("N");
+        tokens[token] = user;
+        return string.Format("{{\"success\":true,\"person_id\":\"{0}\",\"person_name\":\"{1}\",\"identity\":\"5\",\"token\":\"{2}\",\"info\":\"\"}}",
+            Users.Keys.ToList().IndexOf(user) + 1, Users[user], token);
+    }
+
+    private string Platform(HttpListenerRequest request, HttpListenerResponse response, string path, byte[] body, ref int status)
+    {
+        Dictionary<string, string> form = Form(body);
+        switch (path.TrimEnd('/'))
+        {
+            case "/evredor_yy/uploadres/getOssInfo":
+                response.Headers["ID"] = AccessKeyId;
+                response.Headers["bucket"] = Bucket;
+                response.Headers["bucketdomain"] = Url + "/" + Bucket;
+                return "";
+            case "/evredor_yy/ypt/uploadres/getSignature":
+                // The two pieces come unencoded, and the second may hold '&' itself.
+                string text = Encoding.UTF8.GetString(body);
+                int split = text.IndexOf("&policy_next=");
+                string date = DateTime.UtcNow.ToString("r");
+                response.Headers["Signature"] = Sign(text.Substring("policy_pre=".Length, split - "policy_pre=".Length) + date + text.Substring(split + "&policy_next=".Length));
+                response.Headers["DateTime"] = date;
+                return "";
+            case "/evredor_yy/ypt/secondary/secondaryUpdateResOrBeike":
+                string id = Value(form, "resource_id_int");
+                if (!Resources.ContainsKey(id))
+                    return Reply(false, "资源不存在：" + id);
+                foreach (string field in new[] { "file_id", "thumb_id", "extension", "resource_title" })
+                    Resources[id][field] = Value(form, field);
+                return Reply(true, "更新成功");
+            case "/evredor_yy/ypt/secondary/secondaryAddResOrBeike":
+                if (Value(form, "res_or_beike") != "res" && Value(form, "res_or_beike") != "beike")
+                    return Reply(false, "类型错误");
+                string newId = (nextResourceId++).ToString();
+                Resources[newId] = form;
+                return Reply(true, newId);
+        }
+        status = 404;
+        return "";
+    }
+
+    private string Storage(HttpListenerRequest request, HttpListenerResponse response, string path, byte[] body, ref int status)
+    {
+        string key = path.Substring(Bucket.Length + 2);
+        if (request.HttpMethod == "GET")
+        {
+            if (Objects.ContainsKey(key)) { Send(response, 200, Objects[key]); return null; }
+            status = 404;
+            return Error("NoSuchKey");
+        }
+        // The string-to-sign: verb, Content-MD5, Content-Type, Date, the x-obs header, then the
+        // resource with its subresources in name order.
+        string range = request.Headers["x-obs-copy-source-range"];
+        string[] subresources = request.Url.Query.TrimStart('?').Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries)
+            .OrderBy(p => p, StringComparer.Ordinal).ToArray();
+        string stringToSign = request.HttpMethod + "\n" + request.Headers["Content-MD5"] + "\n" + request.ContentType + "\n" + request.Headers["Date"]
+            + (range != null ? "\nx-obs-copy-source-range:" + range : "") + "\n" + path + (subresources.Length > 0 ? "?" + string.Join("&", subresources) : "");
+        if (request.Headers["Authorization"] != "OBS " + AccessKeyId + ":" + Sign(stringToSign))
+        {
+            status = 403;
+            return Error("SignatureDoesNotMatch");
+        }
+        Dictionary<string, string> query = Form(Encoding.UTF8.GetBytes(request.Url.Query.TrimStart('?')));
+        string uploadId = query.ContainsKey("uploadId") ? query["uploadId"] : null;
+        if (uploadId != null && !uploads.ContainsKey(uploadId))
+        {
+            status = 404;
+            return Error("NoSuchUpload");
+        }
+        if (request.HttpMethod == "PUT" && uploadId != null)
+            uploads[uploadId][int.Parse(query["partNumber"])] = body;
+        else if (request.HttpMethod == "PUT")
+            Objects[key] = body;
+        else if (uploadId == null)
+        {
+            uploadId = Guid.NewGuid().ToString("N");
+            uploads[uploadId] = new SortedDictionary<int, byte[]>();
+            return "<InitiateMultipartUploadResult><Bucket>" + Bucket + "</Bucket><Key>" + key + "</Key><UploadId>" + uploadId + "</UploadId></InitiateMultipartUploadResult>";
+        }
+        else
+        {
+            XmlDocument complete = new XmlDocument();
+            complete.LoadXml(Encoding.UTF8.GetString(body));
+            List<byte[]> parts = new List<byte[]>();
+            foreach (XmlNode part in complete.SelectNodes("/CompleteMultipartUpload/Part"))
+            {
+                byte[] data;
+                if (!uploads[uploadId].TryGetValue(int.Parse(part["PartNumber"].InnerText), out data) || part["ETag"].InnerText != ETag(data))
+                {
+                    status = 400;
+                    return Error("InvalidPart");
+                }
+                parts.Add(data);
+            }
+            uploads.Remove(uploadId);
+            Objects[key] = parts.SelectMany(p => p).ToArray();
+            return "<CompleteMultipartUploadResult><Bucket>" + Bucket + "</Bucket><Key>" + key + "</Key><ETag>" + ETag(Objects[key]) + "</ETag></CompleteMultipartUploadResult>";
+        }
+        response.Headers["ETag"] = ETag(body);
+        return "";
+    }
+
+    private string Person(HttpListenerRequest request)
+    {
+        foreach (string pair in (request.Headers["Cookie"] ?? "").Split(';'))
+        {
+            string[] nameValue = pair.Trim().Split(new[] { '=' }, 2);
+            if (nameValue[0] == "token" && nameValue.Length == 2 && tokens.ContainsKey(nameValue[1]))
+                return tokens[nameValue[1]];
+        }
+        return null;
+    }
+
+    private string Sign(string stringToSign)
+    {
+        using (HMACSHA1 hmac = new HMACSHA1(secret))
+            return Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes(stringToSign)));
+    }
+
+    private static string ETag(byte[] data)
+    {
+        using (MD5 md5 = MD5.Create())
+            return "\"" + BitConverter.ToString(md5.ComputeHash(data)).Replace("-", "").ToLowerInvariant() + "\"";
+    }
+
+    private static Dictionary<string, string> Form(byte[] body)
+    {
+        Dictionary<string, string> form = new Dictionary<string, string>();
+        foreach (string pair in Encoding.UTF8.GetString(body).Split('&'))
+        {
+            string[] nameValue = pair.Split(new[] { '=' }, 2);
+            if (nameValue.Length == 2)
+                form[nameValue[0]] = WebUtility.UrlDecode(nameValue[1]);
+        }
+        return form;
+    }
+
+    private static string Value(Dictionary<string, string> form, string name)
+    {
+        string value;
+        return form.TryGetValue(name, out value) ? value : "";
+    }
+
+    private static string Reply(bool success, string info)
+    {
+        return "{\"success\":" + (success ? "true" : "false") + ",\"info\":\"" + info + "\"}";
+    }
+
+    private static string Error(string code)
+    {
+        return "<Error><Code>" + code + "</Code></Error>";
+    }
+}
