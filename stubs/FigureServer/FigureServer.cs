@@ -74,7 +74,8 @@ public class FigureServer
                 HttpListenerContext context;
                 try { context = listener.GetContext(); }
                 catch (Exception) { return; }
-                ThreadPool.QueueUserWorkItem(_ => Handle(context));
+                // A thread of its own: HttpListener's reads need the thread pool free.
+                new Thread(() => Handle(context)) { IsBackground = true }.Start();
             }
         }) { IsBackground = true }.Start();
     }

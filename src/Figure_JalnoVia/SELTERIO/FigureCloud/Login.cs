@@ -51,6 +51,8 @@ namespace Figure_JalnoVia.SELTERIO.FigureCloud
 				Stream responseStream = httpWebResponse.GetResponseStream();
 				var streamReader = new StreamReader(responseStream);
 				string text2 = streamReader.ReadToEnd();
+				// Closed, so that the connection is free for the next attempt.
+				httpWebResponse.Close();
 				// result is static, so each call overwrites it, and it keeps the parsed reply even
 				// when login fails.
 				Figure_JalnoVia.SELTERIO.FigureCloud.Login.result = ProtocolLogin.Parse(text2);

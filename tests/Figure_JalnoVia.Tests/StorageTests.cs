@@ -1,0 +1,216 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Windows.Forms;
+using Figure_JalnoVia;
+using Figure_JalnoVia.SELTERIO.FigureCloud;
+using Xunit;
+
+public class StorageTests
+{
+    static readonly Random random = new Random();
+
+    // A new file id, its file and its thumbnail beside it and in the plug-in's temp folder, as the host leaves them.
+    static string HostFiles(out byte[] file, out byte[] thumb, out string id)
+    {
+        id = Guid.NewGuid().ToString("N");
+        string dir = Directory.CreateDirectory(Path.Combine(Program.tempPath, id)).FullName;
+        file = new byte[70000];
+        thumb = new byte[900];
+        random.NextBytes(file);
+        random.NextBytes(thumb);
+        File.WriteAllBytes(Path.Combine(dir, "lesson.gf"), file);
+        File.WriteAllBytes(Path.Combine(dir, id + ".thumb"), thumb);
+        File.WriteAllBytes(Path.Combine(Program.tempPath, id + ".thumb"), thumb);
+        return Platform.HostPath(Path.Combine(dir, "lesson.gf"));
+    }
+
+    static string Key(string folder, string id, string extension)
+    {
+        return folder + id.Substring(0, 2) + "/" + id + extension;
+    }
+
+    // Each JalnoVia call that sets up the cookie opens the shared memory again, and ExitProgram
+    // closes the last handle only; so, as between host processes, one logs in and another uploads.
+    static int Upload(string path, string id, ref string appType, KeyValuePair<string, Action<Form>> step)
+    {
+        JalnoVia plugin = new JalnoVia();
+        bool isSelfRes;
+        string operType, resName;
+        plugin.Initialize("", out isSelfRes, out operType, out resName);
+        try
+        {
+            string type = appType;
+            int ret = Dialogs.Drive(() => plugin.UploadRes(IntPtr.Zero, false, id, path, "我的图形", ref type), step);
+            appType = type;
+            return ret;
+        }
+        finally
+        {
+            plugin.ExitProgram();
+        }
+    }
+
+    [Fact]
+    public void UploadRes_UploadsFileAndThumb_RecordsTheResource_CancelGives255()
+    {
+        FigureServer server = Platform.Server;
+        DsCookie session = new DsCookie();
+        session.InitMemoryFile();
+        session.Save();
+        Platform.LoggedIn(null).ExitProgram();
+        try
+        {
+            byte[] file, thumb;
+            string id, shownName = null;
+            string path = HostFiles(out file, out thumb, out id);
+            string appType = "res";
+            int ret = Upload(path, id, ref appType, Dialogs.Step("FormUpload", f =>
+            {
+                shownName = Dialogs.Control(f, "textResName").Text;
+                Dialogs.Control(f, "textResName").Text = "新图形 & 备课";
+                ((ComboBox)Dialogs.Control(f, "comboAppType")).SelectedIndex = 1;
+                ((Button)Dialogs.Control(f, "buttonOK")).PerformClick();
+            }));
+
+            Assert.Equal(0, ret);
+            Assert.Equal("我的图形", shownName);
+            Assert.Equal("beike", appType);
+            Assert.Equal(file, server.Objects[Key("material/", id, ".gf")]);
+            Assert.Equal(thumb, server.Objects[Key("thumb/", id, ".thumb")]);
+            var record = server.Resources.Values.Single(r => r.ContainsKey("file_id") && r["file_id"] == id);
+            Assert.Equal("新图形 & 备课", record["resource_title"]);
+            Assert.Equal("beike", record["res_or_beike"]);
+
+            path = HostFiles(out file, out thumb, out id);
+            Assert.Equal(255, Upload(path, id, ref appType, Dialogs.Step("FormUpload", f => ((Button)Dialogs.Control(f, "buttonCancel")).PerformClick())));
+            Assert.False(server.Objects.ContainsKey(Key("material/", id, ".gf")));
+        }
+        finally
+        {
+            session.ExitPrograme();
+        }
+    }
+
+    [Fact]
+    public void UpdateRes_UpdatesTheNamedResource_AnUnknownOneIsRefused()
+    {
+        FigureServer server = Platform.Server;
+        JalnoVia plugin = Platform.LoggedIn("{\"opInfo\":{\"type\":\"update\",\"resourceid\":\"1001\"},\"ossConfig\":{\"filename\":\"示例资源.v2.gf\"}}");
+        byte[] file, thumb;
+        string id;
+        try
+        {
+            string path = HostFiles(out file, out thumb, out id);
+            Assert.Equal(1, Dialogs.Drive(() => plugin.UpdateRes(id, path), Dialogs.Message()));
+            Assert.Equal("上传成功！", Dialogs.Messages[0]);
+            Assert.Equal(id, server.Resources["1001"]["file_id"]);
+            Assert.Equal("示例资源.v2", server.Resources["1001"]["resource_title"]);
+            Assert.Equal(file, server.Objects[Key("material/", id, ".gf")]);
+            Assert.Equal(thumb, server.Objects[Key("thumb/", id, ".thumb")]);
+        }
+        finally
+        {
+            plugin.ExitProgram();
+        }
+
+        plugin = Platform.LoggedIn("{\"opInfo\":{\"type\":\"update\",\"resourceid\":\"9999\"},\"ossConfig\":{\"filename\":\"x.gf\"}}");
+        try
+        {
+            string path = HostFiles(out file, out thumb, out id);
+            Dialogs.Drive(() => plugin.UpdateRes(id, path), Dialogs.Message());
+            Assert.Equal("更新备课或资源出错: 资源不存在：9999", Dialogs.Messages[0]);
+            Assert.False(server.Resources.ContainsKey("9999"));
+        }
+        finally
+        {
+            plugin.ExitProgram();
+        }
+    }
+
+    [Fact]
+    public void Storage_RefusesARequestWhoseSignatureDoesNotMatch()
+    {
+        FigureServer server = Platform.Server;
+        string path = Path.GetTempFileName();
+        File.WriteAllText(path, "figure");
+        DsOBSSDK sdk = new DsOBSSDK("", server.Url);
+        string errMsg = "";
+
+        Assert.False(sdk.uploadFile(path, "material/zz/forged.gf", null, ref errMsg, "Zm9yZ2Vk", DateTime.UtcNow.ToString("r")));
+        Assert.Contains("SignatureDoesNotMatch", errMsg);
+        Assert.False(server.Objects.ContainsKey("material/zz/forged.gf"));
+    }
+
+    [Fact]
+    public void DownloadFromB64_SavesTheFileInTempPath_AnUnknownIdIsToldAndGivesNoPath()
+    {
+        FigureServer server = Platform.Server;
+        string id = Guid.NewGuid().ToString("N");
+        byte[] data = new byte[5000];
+        random.NextBytes(data);
+        server.Objects[Key("material/", id, ".gf")] = data;
+        JalnoVia plugin = new JalnoVia();
+        bool isSelfRes;
+        string operType, resName, path = null;
+        foreach (string fileId in new[] { id, "00" + id })
+        {
+            plugin.Initialize(Platform.ProtocolUrl("{\"opInfo\":{\"type\":\"download\"},\"ossConfig\":{\"filename\":\"下载.gf\",\"fileid\":\"" + fileId + "\"}}"),
+                out isSelfRes, out operType, out resName);
+            try
+            {
+                if (fileId == id)
+                {
+                    Assert.Equal(0, Dialogs.Drive(() => plugin.DownloadFromB64(out path)));
+                    Assert.Equal(Path.Combine(Program.tempPath, "下载.gf"), path);
+                    Assert.Equal(data, File.ReadAllBytes(path));
+                }
+                else
+                {
+                    Dialogs.Drive(() => plugin.DownloadFromB64(out path), Dialogs.Message());
+                    Assert.Equal("", path);
+                    Assert.StartsWith("下载文件失败", Dialogs.Messages[0]);
+                }
+            }
+            finally
+            {
+                plugin.ExitProgram();
+            }
+        }
+    }
+
+    [Fact]
+    public void DownloadNormal_SavesTheFile_ItsMd5MatchesInEitherCase()
+    {
+        FigureServer server = Platform.Server;
+        byte[] data = new byte[3000];
+        random.NextBytes(data);
+        File.WriteAllBytes(Path.Combine(Platform.FilesDir, "setup.bin"), data);
+        string md5;
+        using (MD5 hash = MD5.Create())
+            md5 = BitConverter.ToString(hash.ComputeHash(data)).Replace("-", "");
+        string target = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "sub", "setup.bin");
+        JalnoVia plugin = new JalnoVia();
+
+        Assert.Equal(1, plugin.DownloadNormal(server.Url + "/files/setup.bin", Platform.HostPath(target), md5.ToLowerInvariant()));
+        Assert.Equal(data, File.ReadAllBytes(target));
+        Assert.Equal(1, plugin.DownloadNormal(server.Url + "/files/setup.bin", Platform.HostPath(target), md5));
+        Assert.Equal(0, plugin.DownloadNormal(server.Url + "/files/setup.bin", Platform.HostPath(target), new string('0', 32)));
+        Assert.Equal(0, plugin.DownloadNormal(server.Url + "/files/missing.bin", Platform.HostPath(target), md5));
+    }
+
+    [Fact]
+    public void GetUpdateInfo_ReturnsTheServedText_AMissingFileGivesZero()
+    {
+        FigureServer server = Platform.Server;
+        File.WriteAllText(Path.Combine(Platform.FilesDir, "update.txt"), "版本 2.0：新增云端下载");
+        JalnoVia plugin = new JalnoVia();
+        string memory;
+
+        Assert.Equal(1, plugin.GetUpdateInfo(server.Url + "/files/update.txt", out memory));
+        Assert.Equal("版本 2.0：新增云端下载", memory);
+        Assert.Equal(0, plugin.GetUpdateInfo(server.Url + "/files/none.txt", out memory));
+    }
+}
