@@ -1,14 +1,16 @@
 // Stand-in for the figure platform server and its object storage, which can't be had here.
-// HttpListener on 127.0.0.1: login (known users below; the password must be an RSA block, which
+// HTTP on 127.0.0.1: login (known users below; the password must be an RSA block, which
 // this stand-in has no private key to open), getOssInfo, getSignature (an HMAC-SHA1 of the
 // string-to-sign, checked again on every storage request), object PUT/GET and multipart upload,
 // the resource records (new and secondaryUpdateResOrBeike), and plain files from a folder.
 // On start it writes the registry values the plug-in reads, pointing at itself.
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -33,10 +35,10 @@ public class FigureServer
     private readonly Dictionary<string, string> tokens = new Dictionary<string, string>();
     private readonly Dictionary<string, SortedDictionary<int, byte[]>> uploads = new Dictionary<string, SortedDictionary<int, byte[]>>();
     private readonly byte[] secret = Guid.NewGuid().ToByteArray();
-    private readonly HttpListener listener = new HttpListener();
+    private readonly TcpListener listener;
     private readonly int port;
     private readonly string filesDir;
-    private int nextResourceId = 1001;
+    private int nextResourceId = 1002;
 
     public static void Main(string[] args)
     {
@@ -49,6 +51,7 @@ public class FigureServer
     public FigureServer(int port, string filesDir)
     {
         this.port = port;
+        listener = new TcpListener(IPAddress.Loopback, port);
         this.filesDir = filesDir;
         Resources["1001"] = new Dictionary<string, string> { { "resource_title", "示例资源" } };
     }
@@ -65,75 +68,105 @@ public class FigureServer
             key.SetValue("materialDownPath", "material/");
             key.SetValue("thumbDownPath", "thumb/");
         }
-        listener.Prefixes.Add(Url + "/");
         listener.Start();
         new Thread(() =>
         {
-            while (listener.IsListening)
+            while (true)
             {
-                HttpListenerContext context;
-                try { context = listener.GetContext(); }
+                TcpClient client;
+                try { client = listener.AcceptTcpClient(); }
                 catch (Exception) { return; }
-                // A thread of its own: HttpListener's reads need the thread pool free.
-                new Thread(() => Handle(context)) { IsBackground = true }.Start();
+                new Thread(() => Serve(client)) { IsBackground = true }.Start();
             }
         }) { IsBackground = true }.Start();
     }
 
-    public void Stop()
+    // One HTTP/1.1 exchange per connection (Connection: close), on plain TCP: Mono's HttpListener
+    // refuses a POST without Content-Length, which the storage client sends to start a multipart upload.
+    private class Exchange
     {
-        listener.Close();
+        public string Method;
+        public Uri Url;
+        public readonly NameValueCollection Headers = new NameValueCollection(StringComparer.OrdinalIgnoreCase);
+        public byte[] Body;
+        public int Status = 200;
+        public readonly NameValueCollection ReplyHeaders = new NameValueCollection();
+        public byte[] Reply = new byte[0];
     }
 
-    private void Handle(HttpListenerContext context)
+    private void Serve(TcpClient client)
     {
-        HttpListenerRequest request = context.Request;
-        HttpListenerResponse response = context.Response;
-        byte[] body;
-        using (MemoryStream buffer = new MemoryStream())
+        using (client)
+        using (NetworkStream stream = client.GetStream())
         {
-            request.InputStream.CopyTo(buffer);
-            body = buffer.ToArray();
-        }
-        int status = 200;
-        string reply = "";
-        try
-        {
-            lock (this)
+            Exchange x = new Exchange();
+            string[] requestLine = ReadLine(stream).Split(' ');
+            x.Method = requestLine[0];
+            x.Url = new Uri(Url + requestLine[1]);
+            for (string line = ReadLine(stream); line != ""; line = ReadLine(stream))
+                x.Headers.Add(line.Substring(0, line.IndexOf(':')), line.Substring(line.IndexOf(':') + 1).Trim());
+            if (string.Equals(x.Headers["Expect"], "100-continue", StringComparison.OrdinalIgnoreCase))
+                Write(stream, "HTTP/1.1 100 Continue\r\n\r\n");
+            x.Body = new byte[long.Parse(x.Headers["Content-Length"] ?? "0")];
+            for (int read = 0, n = 1; read < x.Body.Length && n > 0; read += n)
+                n = stream.Read(x.Body, read, x.Body.Length - read);
+            try
             {
-                string path = Uri.UnescapeDataString(request.Url.AbsolutePath);
-                if (path.StartsWith("/" + Bucket + "/"))
-                    reply = Storage(request, response, path, body, ref status);
-                else if (path.StartsWith("/files/"))
-                {
-                    string file = Path.Combine(filesDir, Path.GetFileName(path));
-                    if (File.Exists(file)) { Send(response, 200, File.ReadAllBytes(file)); return; }
-                    status = 404;
-                }
-                else if (path == "/evredor_yy/ypt/login/userLogin")
-                    reply = Login(Form(body));
-                // getOssInfo is asked before the client has set its cookie: it needs none.
-                else if (Person(request) == null && path != "/evredor_yy/uploadres/getOssInfo")
-                    status = 401;
-                else
-                    reply = Platform(request, response, path, body, ref status);
+                lock (this)
+                    Handle(x);
             }
+            catch (Exception ex)
+            {
+                Console.WriteLine(x.Method + " " + x.Url + ": " + ex);
+                x.Status = 500;
+                x.Reply = Encoding.UTF8.GetBytes(ex.Message);
+            }
+            StringBuilder head = new StringBuilder("HTTP/1.1 " + x.Status + (x.Status == 200 ? " OK" : " Error") + "\r\n");
+            foreach (string name in x.ReplyHeaders)
+                head.Append(name + ": " + x.ReplyHeaders[name] + "\r\n");
+            Write(stream, head + "Content-Length: " + x.Reply.Length + "\r\nConnection: close\r\n\r\n");
+            stream.Write(x.Reply, 0, x.Reply.Length);
         }
-        catch (Exception ex)
-        {
-            status = 500;
-            reply = ex.Message;
-        }
-        if (reply != null)
-            Send(response, status, Encoding.UTF8.GetBytes(reply));
     }
 
-    private static void Send(HttpListenerResponse response, int status, byte[] data)
+    private static string ReadLine(Stream stream)
     {
-        response.StatusCode = status;
-        response.ContentLength64 = data.Length;
-        response.OutputStream.Write(data, 0, data.Length);
-        response.Close();
+        List<byte> line = new List<byte>();
+        for (int b = stream.ReadByte(); b != -1 && b != '\n'; b = stream.ReadByte())
+            line.Add((byte)b);
+        return Encoding.UTF8.GetString(line.ToArray()).TrimEnd('\r');
+    }
+
+    private static void Write(Stream stream, string text)
+    {
+        byte[] data = Encoding.UTF8.GetBytes(text);
+        stream.Write(data, 0, data.Length);
+    }
+
+    private void Handle(Exchange x)
+    {
+        string path = Uri.UnescapeDataString(x.Url.AbsolutePath);
+        string reply = "";
+        if (path.StartsWith("/" + Bucket + "/"))
+            reply = Storage(x, path);
+        else if (path.StartsWith("/files/"))
+        {
+            string file = Path.Combine(filesDir, Path.GetFileName(path));
+            if (File.Exists(file))
+                x.Reply = File.ReadAllBytes(file);
+            else
+                x.Status = 404;
+            return;
+        }
+        else if (path == "/evredor_yy/ypt/login/userLogin")
+            reply = Login(Form(x.Body));
+        // getOssInfo is asked before the client has set its cookie: it needs none.
+        else if (Person(x) == null && path != "/evredor_yy/uploadres/getOssInfo")
+            x.Status = 401;
+        else
+            reply = Platform(x, path);
+        if (reply != null)
+            x.Reply = Encoding.UTF8.GetBytes(reply);
     }
 
     private string Login(Dictionary<string, string> form)
@@ -152,23 +185,23 @@ public class FigureServer
             Users.Keys.ToList().IndexOf(user) + 1, Users[user], token);
     }
 
-    private string Platform(HttpListenerRequest request, HttpListenerResponse response, string path, byte[] body, ref int status)
+    private string Platform(Exchange x, string path)
     {
-        Dictionary<string, string> form = Form(body);
+        Dictionary<string, string> form = Form(x.Body);
         switch (path.TrimEnd('/'))
         {
             case "/evredor_yy/uploadres/getOssInfo":
-                response.Headers["ID"] = AccessKeyId;
-                response.Headers["bucket"] = Bucket;
-                response.Headers["bucketdomain"] = Url + "/" + Bucket;
+                x.ReplyHeaders["ID"] = AccessKeyId;
+                x.ReplyHeaders["bucket"] = Bucket;
+                x.ReplyHeaders["bucketdomain"] = Url + "/" + Bucket;
                 return "";
             case "/evredor_yy/ypt/uploadres/getSignature":
                 // The two pieces come unencoded, and the second may hold '&' itself.
-                string text = Encoding.UTF8.GetString(body);
+                string text = Encoding.UTF8.GetString(x.Body);
                 int split = text.IndexOf("&policy_next=");
                 string date = DateTime.UtcNow.ToString("r");
-                response.Headers["Signature"] = Sign(text.Substring("policy_pre=".Length, split - "policy_pre=".Length) + date + text.Substring(split + "&policy_next=".Length));
-                response.Headers["DateTime"] = date;
+                x.ReplyHeaders["Signature"] = Sign(text.Substring("policy_pre=".Length, split - "policy_pre=".Length) + date + text.Substring(split + "&policy_next=".Length));
+                x.ReplyHeaders["DateTime"] = date;
                 return "";
             case "/evredor_yy/ypt/secondary/secondaryUpdateResOrBeike":
                 string id = Value(form, "resource_id_int");
@@ -184,42 +217,42 @@ public class FigureServer
                 Resources[newId] = form;
                 return Reply(true, newId);
         }
-        status = 404;
+        x.Status = 404;
         return "";
     }
 
-    private string Storage(HttpListenerRequest request, HttpListenerResponse response, string path, byte[] body, ref int status)
+    private string Storage(Exchange x, string path)
     {
         string key = path.Substring(Bucket.Length + 2);
-        if (request.HttpMethod == "GET")
+        if (x.Method == "GET")
         {
-            if (Objects.ContainsKey(key)) { Send(response, 200, Objects[key]); return null; }
-            status = 404;
+            if (Objects.TryGetValue(key, out x.Reply)) return null;
+            x.Status = 404;
             return Error("NoSuchKey");
         }
         // The string-to-sign: verb, Content-MD5, Content-Type, Date, the x-obs header, then the
         // resource with its subresources in name order.
-        string range = request.Headers["x-obs-copy-source-range"];
-        string[] subresources = request.Url.Query.TrimStart('?').Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries)
+        string range = x.Headers["x-obs-copy-source-range"];
+        string[] subresources = x.Url.Query.TrimStart('?').Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries)
             .OrderBy(p => p, StringComparer.Ordinal).ToArray();
-        string stringToSign = request.HttpMethod + "\n" + request.Headers["Content-MD5"] + "\n" + request.ContentType + "\n" + request.Headers["Date"]
+        string stringToSign = x.Method + "\n" + x.Headers["Content-MD5"] + "\n" + x.Headers["Content-Type"] + "\n" + x.Headers["Date"]
             + (range != null ? "\nx-obs-copy-source-range:" + range : "") + "\n" + path + (subresources.Length > 0 ? "?" + string.Join("&", subresources) : "");
-        if (request.Headers["Authorization"] != "OBS " + AccessKeyId + ":" + Sign(stringToSign))
+        if (x.Headers["Authorization"] != "OBS " + AccessKeyId + ":" + Sign(stringToSign))
         {
-            status = 403;
+            x.Status = 403;
             return Error("SignatureDoesNotMatch");
         }
-        Dictionary<string, string> query = Form(Encoding.UTF8.GetBytes(request.Url.Query.TrimStart('?')));
+        Dictionary<string, string> query = Form(Encoding.UTF8.GetBytes(x.Url.Query.TrimStart('?')));
         string uploadId = query.ContainsKey("uploadId") ? query["uploadId"] : null;
         if (uploadId != null && !uploads.ContainsKey(uploadId))
         {
-            status = 404;
+            x.Status = 404;
             return Error("NoSuchUpload");
         }
-        if (request.HttpMethod == "PUT" && uploadId != null)
-            uploads[uploadId][int.Parse(query["partNumber"])] = body;
-        else if (request.HttpMethod == "PUT")
-            Objects[key] = body;
+        if (x.Method == "PUT" && uploadId != null)
+            uploads[uploadId][int.Parse(query["partNumber"])] = x.Body;
+        else if (x.Method == "PUT")
+            Objects[key] = x.Body;
         else if (uploadId == null)
         {
             uploadId = Guid.NewGuid().ToString("N");
@@ -229,14 +262,14 @@ public class FigureServer
         else
         {
             XmlDocument complete = new XmlDocument();
-            complete.LoadXml(Encoding.UTF8.GetString(body));
+            complete.LoadXml(Encoding.UTF8.GetString(x.Body));
             List<byte[]> parts = new List<byte[]>();
             foreach (XmlNode part in complete.SelectNodes("/CompleteMultipartUpload/Part"))
             {
                 byte[] data;
                 if (!uploads[uploadId].TryGetValue(int.Parse(part["PartNumber"].InnerText), out data) || part["ETag"].InnerText != ETag(data))
                 {
-                    status = 400;
+                    x.Status = 400;
                     return Error("InvalidPart");
                 }
                 parts.Add(data);
@@ -245,13 +278,13 @@ public class FigureServer
             Objects[key] = parts.SelectMany(p => p).ToArray();
             return "<CompleteMultipartUploadResult><Bucket>" + Bucket + "</Bucket><Key>" + key + "</Key><ETag>" + ETag(Objects[key]) + "</ETag></CompleteMultipartUploadResult>";
         }
-        response.Headers["ETag"] = ETag(body);
+        x.ReplyHeaders["ETag"] = ETag(x.Body);
         return "";
     }
 
-    private string Person(HttpListenerRequest request)
+    private string Person(Exchange x)
     {
-        foreach (string pair in (request.Headers["Cookie"] ?? "").Split(';'))
+        foreach (string pair in (x.Headers["Cookie"] ?? "").Split(';'))
         {
             string[] nameValue = pair.Trim().Split(new[] { '=' }, 2);
             if (nameValue[0] == "token" && nameValue.Length == 2 && tokens.ContainsKey(nameValue[1]))
