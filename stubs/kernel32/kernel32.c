@@ -13,7 +13,6 @@
 #include <stdlib.h>
 #include <sys/file.h>
 #include <sys/mman.h>
-#include <sys/stat.h>
 #include <unistd.h>
 
 #define ERROR_ALREADY_EXISTS 183
@@ -45,12 +44,10 @@ intptr_t CreateFileMapping(int hFile, void *attributes, uint32_t protect, uint32
 
 void *MapViewOfFile(intptr_t handle, uint32_t access, uint32_t offsetHigh, uint32_t offsetLow, uint32_t bytes)
 {
-    struct stat st;
     struct view *v;
     void *addr;
     int fd = (int)handle - 1;
     (void)access;
-    if (bytes == 0) { fstat(fd, &st); bytes = (uint32_t)st.st_size; }
     addr = mmap(NULL, bytes, PROT_READ | PROT_WRITE, MAP_SHARED, fd, ((off_t)offsetHigh << 32) | offsetLow);
     if (addr == MAP_FAILED) { last_error = errno; return NULL; }
     v = malloc(sizeof *v);

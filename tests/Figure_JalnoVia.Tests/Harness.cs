@@ -34,13 +34,20 @@ public static class Platform
         return "dsfigure://" + Convert.ToBase64String(Encoding.UTF8.GetBytes(json));
     }
 
-    // A plug-in as the host starts it with the protocol URL, logged in as teacher.
-    public static JalnoVia LoggedIn(string json)
+    // A plug-in as the host starts it with the protocol URL (none when json is null).
+    public static JalnoVia Started(string json)
     {
         JalnoVia plugin = new JalnoVia();
         bool isSelfRes;
         string operType, resName;
         plugin.Initialize(json == null ? "" : ProtocolUrl(json), out isSelfRes, out operType, out resName);
+        return plugin;
+    }
+
+    // The same, logged in as teacher.
+    public static JalnoVia LoggedIn(string json)
+    {
+        JalnoVia plugin = Started(json);
         Assert.Equal(0, Dialogs.Drive(() => plugin.DoLogin(), Dialogs.Login("teacher", "secret1")));
         return plugin;
     }

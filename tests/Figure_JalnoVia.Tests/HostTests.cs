@@ -64,10 +64,8 @@ public class HostTests
         other.token = "t0k";
         other.person_name = "李同学";
         other.Save();
-        JalnoVia plugin = new JalnoVia();
-        bool isSelfRes;
-        string operType, name;
-        plugin.Initialize("", out isSelfRes, out operType, out name);
+        JalnoVia plugin = Platform.Started(null);
+        string name;
         try
         {
             Assert.False(plugin.TurnUiProc());
@@ -96,10 +94,7 @@ public class HostTests
             root = Path.GetDirectoryName(root.TrimEnd('/'));
         Environment.SetEnvironmentVariable("BROWSER_LOG", log);
         Environment.SetEnvironmentVariable("PATH", Path.Combine(root, "stubs", "browser") + ":" + Environment.GetEnvironmentVariable("PATH"));
-        JalnoVia plugin = new JalnoVia();
-        bool isSelfRes;
-        string operType, resName;
-        plugin.Initialize("", out isSelfRes, out operType, out resName);
+        JalnoVia plugin = Platform.Started(null);
 
         plugin.OpenHome();
         for (int i = 0; i < 100 && !File.Exists(log); i++)

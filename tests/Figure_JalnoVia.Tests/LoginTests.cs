@@ -8,10 +8,8 @@ public class LoginTests
     public void DoLogin_KnownUserLogsIn_RefusedOnesKeepTheDialog()
     {
         FigureServer server = Platform.Server;
-        JalnoVia plugin = new JalnoVia();
-        bool isSelfRes;
-        string operType, name;
-        plugin.Initialize("", out isSelfRes, out operType, out name);
+        JalnoVia plugin = Platform.Started(null);
+        string name;
         try
         {
             int ret = Dialogs.Drive(() => plugin.DoLogin(),

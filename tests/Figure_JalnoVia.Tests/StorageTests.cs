@@ -36,10 +36,7 @@ public class StorageTests
     // closes the last handle only; so, as between host processes, one logs in and another uploads.
     static int Upload(string path, string id, ref string appType, KeyValuePair<string, Action<Form>> step)
     {
-        JalnoVia plugin = new JalnoVia();
-        bool isSelfRes;
-        string operType, resName;
-        plugin.Initialize("", out isSelfRes, out operType, out resName);
+        JalnoVia plugin = Platform.Started(null);
         try
         {
             string type = appType;
@@ -152,13 +149,10 @@ public class StorageTests
         byte[] data = new byte[5000];
         random.NextBytes(data);
         server.Objects[Key("material/", id, ".gf")] = data;
-        JalnoVia plugin = new JalnoVia();
-        bool isSelfRes;
-        string operType, resName, path = null;
+        string path = null;
         foreach (string fileId in new[] { id, "00" + id })
         {
-            plugin.Initialize(Platform.ProtocolUrl("{\"opInfo\":{\"type\":\"download\"},\"ossConfig\":{\"filename\":\"下载.gf\",\"fileid\":\"" + fileId + "\"}}"),
-                out isSelfRes, out operType, out resName);
+            JalnoVia plugin = Platform.Started("{\"opInfo\":{\"type\":\"download\"},\"ossConfig\":{\"filename\":\"下载.gf\",\"fileid\":\"" + fileId + "\"}}");
             try
             {
                 if (fileId == id)
