@@ -196,11 +196,8 @@ public class FigureServer
                 x.ReplyHeaders["bucketdomain"] = Url + "/" + Bucket;
                 return "";
             case "/evredor_yy/ypt/uploadres/getSignature":
-                // The two pieces come unencoded, and the second may hold '&' itself.
-                string text = Encoding.UTF8.GetString(x.Body);
-                int split = text.IndexOf("&policy_next=");
                 string date = DateTime.UtcNow.ToString("r");
-                x.ReplyHeaders["Signature"] = Sign(text.Substring("policy_pre=".Length, split - "policy_pre=".Length) + date + text.Substring(split + "&policy_next=".Length));
+                x.ReplyHeaders["Signature"] = Sign(Value(form, "policy_pre") + date + Value(form, "policy_next"));
                 x.ReplyHeaders["DateTime"] = date;
                 return "";
             case "/evredor_yy/ypt/secondary/secondaryUpdateResOrBeike":

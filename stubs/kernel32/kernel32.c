@@ -39,6 +39,8 @@ intptr_t CreateFileMapping(int hFile, void *attributes, uint32_t protect, uint32
         last_error = ERROR_ALREADY_EXISTS;
     }
     flock(fd, LOCK_SH);
+    /* Mono's SetLastError takes errno, as Windows' takes the thread's last error. */
+    errno = last_error;
     return fd + 1;
 }
 

@@ -20,13 +20,18 @@ public static class Platform
 
     static FigureServer Start()
     {
+        FigureServer server = new FigureServer(FreePort(), FilesDir);
+        server.Start();
+        return server;
+    }
+
+    public static int FreePort()
+    {
         TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
         int port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
-        FigureServer server = new FigureServer(port, FilesDir);
-        server.Start();
-        return server;
+        return port;
     }
 
     public static string ProtocolUrl(string json)

@@ -2,7 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
+using System.Threading;
 using System.Windows.Forms;
 using Figure_JalnoVia;
 using Figure_JalnoVia.SELTERIO.FigureCloud;
@@ -95,7 +98,7 @@ public class StorageTests
     public void UpdateRes_UpdatesTheNamedResource_AnUnknownOneIsRefused()
     {
         FigureServer server = Platform.Server;
-        JalnoVia plugin = Platform.LoggedIn("{\"opInfo\":{\"type\":\"update\",\"resourceid\":\"1001\"},\"ossConfig\":{\"filename\":\"示例资源.v2.gf\"}}");
+        JalnoVia plugin = Platform.LoggedIn("{\"opInfo\":{\"type\":\"update\",\"resourceid\":\"1001\"},\"ossConfig\":{\"filename\":\"示例 & 资源+.v2.gf\"}}");
         byte[] file, thumb;
         string id;
         try
@@ -104,7 +107,7 @@ public class StorageTests
             Assert.Equal(1, Dialogs.Drive(() => plugin.UpdateRes(id, path), Dialogs.Message()));
             Assert.Equal("上传成功！", Dialogs.Messages[0]);
             Assert.Equal(id, server.Resources["1001"]["file_id"]);
-            Assert.Equal("示例资源.v2", server.Resources["1001"]["resource_title"]);
+            Assert.Equal("示例 & 资源+.v2", server.Resources["1001"]["resource_title"]);
             Assert.Equal(file, server.Objects[Key("material/", id, ".gf")]);
             Assert.Equal(thumb, server.Objects[Key("thumb/", id, ".thumb")]);
         }
@@ -139,6 +142,57 @@ public class StorageTests
         Assert.False(sdk.uploadFile(path, "material/zz/forged.gf", null, ref errMsg, "Zm9yZ2Vk", DateTime.UtcNow.ToString("r")));
         Assert.Contains("SignatureDoesNotMatch", errMsg);
         Assert.False(server.Objects.ContainsKey("material/zz/forged.gf"));
+    }
+
+    [Fact]
+    public void Multipart_UploadsInParts_SigningAndConnectionFailuresAreReported()
+    {
+        FigureServer server = Platform.Server;
+        JalnoVia plugin = Platform.LoggedIn(null);
+        DsOBSSDK sdk = new DsOBSSDK("", server.Url) { CookieInfo = JalnoVia.cookie.WebCookie };
+        plugin.ExitProgram();
+        string path = Path.GetTempFileName(), key = "material/zz/large.gf", errMsg = "", etag = "";
+        byte[] data = new byte[70000];
+        random.NextBytes(data);
+        File.WriteAllBytes(path, data);
+
+        Assert.True(sdk.uploadLargeFile(path, key, ref errMsg), errMsg);
+        Assert.Equal(data, server.Objects[key]);
+
+        string uploadId = sdk.get_uploadID(key, ref errMsg), baseUrl = sdk.BaseURL;
+        sdk.BaseURL = "http://127.0.0.1:" + Platform.FreePort();
+        Assert.Equal("", sdk.get_uploadID(key, ref errMsg));
+        errMsg = "";
+        Assert.False(sdk.uploadPart(path, key, uploadId, 0, 0, data.Length - 1, ref etag, ref errMsg));
+        Assert.NotEqual("", errMsg);
+        // A storage host that takes the part and drops the connection without a reply.
+        TcpListener dropping = new TcpListener(IPAddress.Loopback, 0);
+        dropping.Start();
+        new Thread(() =>
+        {
+            using (TcpClient client = dropping.AcceptTcpClient())
+            {
+                client.ReceiveTimeout = 1000;
+                try { while (client.GetStream().Read(new byte[65536], 0, 65536) > 0) { } }
+                catch (IOException) { }
+            }
+        }).Start();
+        sdk.BaseURL = "http://127.0.0.1:" + ((IPEndPoint)dropping.LocalEndpoint).Port;
+        errMsg = "";
+        Assert.False(sdk.uploadPart(path, key, uploadId, 0, 0, 9, ref etag, ref errMsg));
+        Assert.NotEqual("", errMsg);
+        dropping.Stop();
+
+        sdk.BaseURL = baseUrl;
+        sdk.OBSSignatureURL = "http://127.0.0.1:" + Platform.FreePort();
+        Assert.False(sdk.uploadLargeFile(path, key, ref errMsg));
+        Assert.Equal("获取签名失败。", errMsg);
+        errMsg = "";
+        Assert.False(sdk.uploadPart(path, key, uploadId, 0, 0, data.Length - 1, ref etag, ref errMsg));
+        Assert.Equal("获取签名失败。", errMsg);
+        errMsg = "";
+        Assert.Equal("", sdk.completeUpload(key, uploadId, data.Length, "<CompleteMultipartUpload/>", ref errMsg));
+        Assert.Equal("获取签名失败。", errMsg);
     }
 
     [Fact]
@@ -193,6 +247,15 @@ public class StorageTests
         Assert.Equal(1, plugin.DownloadNormal(server.Url + "/files/setup.bin", Platform.HostPath(target), md5));
         Assert.Equal(0, plugin.DownloadNormal(server.Url + "/files/setup.bin", Platform.HostPath(target), new string('0', 32)));
         Assert.Equal(0, plugin.DownloadNormal(server.Url + "/files/missing.bin", Platform.HostPath(target), md5));
+    }
+
+    [Fact]
+    public void ReadLastLine_ReadsPastABlankLine()
+    {
+        string path = Path.GetTempFileName(), last = "", error = "";
+        File.WriteAllText(path, "v1\n\nv2\n");
+        Assert.Equal(0, FileHelper.ReadLastLine(path, ref last, ref error));
+        Assert.Equal("v2", last);
     }
 
     [Fact]

@@ -88,7 +88,7 @@ namespace Figure_JalnoVia.SELTERIO.FigureCloud
         private const int SEC_RESERVE = 0x4000000;
         private const int INVALID_HANDLE_VALUE = -1;
 
-        [DllImport("Kernel32.dll", CharSet = CharSet.Auto)]
+        [DllImport("Kernel32.dll", CharSet = CharSet.Auto, SetLastError = true)]
         public static extern IntPtr CreateFileMapping(int hFile, IntPtr lpAttributes, UInt32 flProtect, UInt32 dwMaxSizeHi, UInt32 dwMaxSizeLow, string lpName);
 
         [DllImport("Kernel32.dll", CharSet = CharSet.Auto)]
@@ -123,7 +123,7 @@ namespace Figure_JalnoVia.SELTERIO.FigureCloud
             }    
             else
             {
-                if (GetLastError() == ERROR_ALREADY_EXISTS)
+                if (Marshal.GetLastWin32Error() == ERROR_ALREADY_EXISTS)
                 {
                     m_bAlreadyExist = true;
                 }

@@ -79,9 +79,9 @@ namespace Figure_JalnoVia.SELTERIO.FigureCloud
             ObsInfoURL = ossActionBaseURI + "/evredor_yy/uploadres/getOssInfo";
 			string errMsg = "";
 			// Runs a blocking network call inside the constructor, choosing bucket index 0; it
-			// fills OBSAccessKeyId, BaseURL and OBSBucketName, and its failure code is discarded,
-			// so those can stay empty or null.
-			get_OSSInfo(ref errMsg, 0);
+			// fills OBSAccessKeyId, BaseURL and OBSBucketName, which can stay empty or null when
+			// it fails, as SuccGetInfo then tells.
+			SuccGetInfo = get_OSSInfo(ref errMsg, 0) == 0;
 		}
 
 		/// <summary>
@@ -432,6 +432,11 @@ namespace Figure_JalnoVia.SELTERIO.FigureCloud
             string strResource = string.Format("\n/{0}/{1}?uploads", OBSBucketName, targetObject);
 			string signatureTime = "";
 			string obsSignature = get_assign(strVerb, strResource, ref signatureTime);
+			if (string.IsNullOrEmpty(obsSignature))
+			{
+				errMsg = "获取签名失败。";
+				return "";
+			}
 			req.Date = DateTime.Parse(signatureTime);
 			req.Headers.Add("Authorization:OBS " + OBSAccessKeyId + ":" + obsSignature);
 
@@ -442,8 +447,12 @@ namespace Figure_JalnoVia.SELTERIO.FigureCloud
             }
             catch (WebException wex)
             {
-                // Assumes the failure carries a response; a connection error with no response
-                // throws from here to the caller.
+                // A connection error carries no response, only its message.
+                if (wex.Response == null)
+                {
+                    errMsg = wex.Message;
+                    return "";
+                }
                 Stream responseStream = wex.Response.GetResponseStream();
 
                 string backXmlStr = get_httpResult(responseStream);
@@ -483,6 +492,11 @@ namespace Figure_JalnoVia.SELTERIO.FigureCloud
             string strResource = string.Format("\n{0}\n/{1}/{2}?partNumber={3}&uploadId={4}", aliUrCopyRange, _OBSbucketName, targetObject, partNum + 1, uploadID);
             string signatureDate = "";
 			string obsSignature = get_assign(strVerb, strResource, ref signatureDate);
+			if (string.IsNullOrEmpty(obsSignature))
+			{
+				errMsg = "获取签名失败。";
+				return false;
+			}
 
             string uploadUri = string.Format("{0}{1}{2}?partNumber={3}&uploadId={4}",
                 BaseURL, BaseURL.EndsWith("/") == true ? "" : "/", targetObject, partNum + 1, uploadID);
@@ -509,35 +523,46 @@ namespace Figure_JalnoVia.SELTERIO.FigureCloud
 
 			req.Headers.Add("Authorization:OBS " + OBSAccessKeyId + ":" + obsSignature);
 
-            Stream uploadStream = req.GetRequestStream();
-            FileStream fileStream = new FileStream(localFile, FileMode.Open, FileAccess.Read);
-
-            int byteSize = 1024 * 1024;
-            byte[] readBytes = new byte[byteSize];
-
-            // Each part reopens the file and seeks to its own start offset.
-            fileStream.Position = startPos;
-
-            long size;
-            while (true)
+            FileStream fileStream = null;
+            try
             {
-                size = fileStream.Read(readBytes, 0, byteSize);
-                if (fileStream.Position > endPos)
-                {
-                    // Trims the last read so no byte past endPos is sent, e.g. a 1 MB read ending
-                    // 200 bytes past endPos sends size minus 200.
-                    size = endPos - (fileStream.Position - size) + 1;
-                }
-                uploadStream.Write(readBytes, 0, (int)size);
+                Stream uploadStream = req.GetRequestStream();
+                fileStream = new FileStream(localFile, FileMode.Open, FileAccess.Read);
 
-                if (size < byteSize || fileStream.Position > endPos)
+                int byteSize = 1024 * 1024;
+                byte[] readBytes = new byte[byteSize];
+
+                // Each part reopens the file and seeks to its own start offset.
+                fileStream.Position = startPos;
+
+                long size;
+                while (true)
                 {
-                    break;
+                    size = fileStream.Read(readBytes, 0, byteSize);
+                    if (fileStream.Position > endPos)
+                    {
+                        // Trims the last read so no byte past endPos is sent, e.g. a 1 MB read ending
+                        // 200 bytes past endPos sends size minus 200.
+                        size = endPos - (fileStream.Position - size) + 1;
+                    }
+                    uploadStream.Write(readBytes, 0, (int)size);
+
+                    if (size < byteSize || fileStream.Position > endPos)
+                    {
+                        break;
+                    }
                 }
+
+                fileStream.Close();
+                uploadStream.Close();
             }
-
-            fileStream.Close();
-            uploadStream.Close();
+            catch (Exception ex)
+            {
+                // A refused connection or a failed write is reported for the caller to retry.
+                if (fileStream != null) fileStream.Close();
+                errMsg = ex.Message;
+                return false;
+            }
 
             HttpWebResponse rsp = null;
             try
@@ -546,6 +571,11 @@ namespace Figure_JalnoVia.SELTERIO.FigureCloud
             }
             catch (WebException wex)
             {
+                if (wex.Response == null)
+                {
+                    errMsg = wex.Message;
+                    return false;
+                }
                 Stream responseStream = wex.Response.GetResponseStream();
 
                 string backXmlStr = get_httpResult(responseStream);
@@ -618,6 +648,11 @@ namespace Figure_JalnoVia.SELTERIO.FigureCloud
                 }
                 catch (WebException wex)
                 {
+                    if (wex.Response == null)
+                    {
+                        errMsg = wex.Message;
+                        return null;
+                    }
                     Stream responseStream = wex.Response.GetResponseStream();
 
                     string backXmlStr = get_httpResult(responseStream);
@@ -639,7 +674,10 @@ namespace Figure_JalnoVia.SELTERIO.FigureCloud
 				
 			}
 			else
+			{
+				errMsg = "获取签名失败。";
 				return "";
+			}
             
         }
 
@@ -766,8 +804,8 @@ namespace Figure_JalnoVia.SELTERIO.FigureCloud
         }
 
         /// <summary>
-        /// Sends the two string-to-sign pieces unencoded in a form body, so any '&amp;' or '=' in
-        /// them would split the fields; returns "" on any failure, which callers test for.
+        /// Sends the two string-to-sign pieces URL-encoded in a form body, so the '&amp;' and '=' of
+        /// a part's resource stay in their field; returns "" on any failure, which callers test for.
         /// </summary>
         private string get_assign(string policy_head, string policy_foot, ref string signatureTime, bool isUtf8 = false)
         {
@@ -788,7 +826,7 @@ namespace Figure_JalnoVia.SELTERIO.FigureCloud
                 hwRQ.Method = "POST";
                 hwRQ.ContentType = "application/x-www-form-urlencoded"; ;
 
-                string strParamPostValue = "policy_pre=" + policy_head + "&policy_next=" + policy_foot;
+                string strParamPostValue = "policy_pre=" + UrlCode.URLEncode(policy_head) + "&policy_next=" + UrlCode.URLEncode(policy_foot);
                 Stream reqStream = hwRQ.GetRequestStream();
                 byte[] postBytes = Encoding.UTF8.GetBytes(strParamPostValue);
                 reqStream.Write(postBytes, 0, postBytes.Length);

@@ -48,9 +48,8 @@ namespace Figure_JalnoVia.SELTERIO.FigureCloud
                 // backslash makes LastIndexOf return -1, Substring throws, and the method returns
                 // false.
                 string newfilepath = filepath.Substring(0, filepath.LastIndexOf('\\'));
-                // An existing file at the parent path counts as success, and no folders are
-                // created.
-                if (System.IO.File.Exists(newfilepath))
+                // An existing parent folder counts as success, and no folders are created.
+                if (System.IO.Directory.Exists(newfilepath))
                 {
                     Result = true;
                     return Result;
@@ -84,7 +83,7 @@ namespace Figure_JalnoVia.SELTERIO.FigureCloud
             bool Result = false;
             try
             {
-                if (System.IO.File.Exists(dirpath))
+                if (System.IO.Directory.Exists(dirpath))
                 {
                     Result = true;
                     return Result;
@@ -149,14 +148,13 @@ namespace Figure_JalnoVia.SELTERIO.FigureCloud
             {
                 fs = new FileStream(filePath, FileMode.Open, FileAccess.Read);
                 sr = new StreamReader(fs, Encoding.UTF8);
-                // Reading stops at the first empty line, so lastLine holds the last line before
-                // any blank line, not necessarily the file's final line.
-                while (!String.IsNullOrEmpty(tmp = sr.ReadLine()))
+                // Blank lines are skipped, so lastLine holds the file's last non-empty line.
+                while ((tmp = sr.ReadLine()) != null)
                 {
-                    lastLine = tmp;
+                    if (!String.IsNullOrEmpty(tmp)) lastLine = tmp;
                 }
-                // If the file is empty or starts with a blank line, lastLine keeps its incoming
-                // value and 0 is still returned.
+                // If the file is empty or has only blank lines, lastLine keeps its incoming value
+                // and 0 is still returned.
                 return result;
             }
             catch (Exception ex)

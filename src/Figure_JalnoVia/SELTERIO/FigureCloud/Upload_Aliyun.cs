@@ -94,7 +94,7 @@ namespace Figure_JalnoVia.SELTERIO.FigureCloud
             try
             {
                 //组合
-                postUrl += url.StartsWith("http://") ? url : "http://" + url;
+                postUrl += url.StartsWith("http://") || url.StartsWith("https://") ? url : "http://" + url;
                 postUrl += url.EndsWith("/") ? "" : "/";
                 postUrl += interfaceUrl.StartsWith("/") ? interfaceUrl.Substring(1) : interfaceUrl;
                 postUrl += interfaceUrl.EndsWith("/") ? "" : "/";
@@ -107,8 +107,8 @@ namespace Figure_JalnoVia.SELTERIO.FigureCloud
                 // The title is the file name without its last extension, e.g. "lesson.v2.gf" gives
                 // "lesson.v2".
                 postString += lastPos != -1 ?
-                    "&resource_title=" + ProtocolCmdLine.ossConfig.filename.Substring(0, lastPos) :
-                    "&resource_title=" + ProtocolCmdLine.ossConfig.filename;
+                    "&resource_title=" + UrlCode.URLEncode(ProtocolCmdLine.ossConfig.filename.Substring(0, lastPos)) :
+                    "&resource_title=" + UrlCode.URLEncode(ProtocolCmdLine.ossConfig.filename);
 
                 if (WebUtil.WebMessageEx(postUrl, JalnoVia.cookie.WebCookie, ref backContent,
                     ref errMsg, "POST", postString) != 0)
