@@ -149,8 +149,8 @@ namespace Figure_JalnoVia
             int RET = cookie.InitMemoryFile();
             switch (RET)
             {
-                case -2:
-                case -3:
+                case (int)DsCookie.TDSCookieFileState.GetMemoryFileHandleFailed:
+                case (int)DsCookie.TDSCookieFileState.MapMemoryFileHandleFailed:
                     return RET;
 
                 case (int)DsCookie.TDSCookieFileState.CookieSharedMemoryAlreadyExist:
