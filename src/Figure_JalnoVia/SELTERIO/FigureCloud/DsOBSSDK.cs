@@ -103,10 +103,7 @@ namespace Figure_JalnoVia.SELTERIO.FigureCloud
                 // The stream is closed here because uploadLargeFile reopens the file once per
                 // part.
                 fileStream.Close();
-                if (uploadLargeFile(localFile, targetObject, ref errMsg))
-                    return true;
-				else
-					return false;
+                return uploadLargeFile(localFile, targetObject, ref errMsg);
             }
             else
             {
@@ -144,14 +141,12 @@ namespace Figure_JalnoVia.SELTERIO.FigureCloud
                 if (!string.IsNullOrEmpty(obsSignature))
                 {
 
-                    string uploadUri = string.Empty;
-                    
                     // Adds exactly one slash between the base URL and the object key; a null
                     // BaseURL throws here.
-                    uploadUri = string.Format("{0}{1}{2}", BaseURL, BaseURL.EndsWith("/") == true ? "" : "/", targetObject);
+                    string uploadUri = string.Format("{0}{1}{2}", BaseURL, BaseURL.EndsWith("/") ? "" : "/", targetObject);
 
                     HttpWebRequest req = (HttpWebRequest)WebRequest.Create(uploadUri);
-                    if (BaseURL.ToLower().StartsWith("https", StringComparison.OrdinalIgnoreCase))
+                    if (BaseURL.StartsWith("https", StringComparison.OrdinalIgnoreCase))
                     {
                         // HTTPS requests are downgraded to HTTP/1.0 on every call in this class;
                         // the same test appears before each request.
@@ -185,8 +180,8 @@ namespace Figure_JalnoVia.SELTERIO.FigureCloud
 
                             uploadRequestStream = req.GetRequestStream();
 
-                            int bytesReaded = 1024 * 64;
-                            byte[] readBytes = new byte[bytesReaded];
+                            int bufferSize = 1024 * 64;
+                            byte[] readBytes = new byte[bufferSize];
 
                             long size;
                             double percent = 0;
@@ -194,7 +189,7 @@ namespace Figure_JalnoVia.SELTERIO.FigureCloud
 
                             while (true)
                             {
-                                size = fileStream.Read(readBytes, 0, bytesReaded);
+                                size = fileStream.Read(readBytes, 0, bufferSize);
                                 posNow += size;
                                 // Percent is truncated to two decimals, e.g. 123456 of 1000000
                                 // bytes gives 12.34; it is computed but never reported.
@@ -203,7 +198,7 @@ namespace Figure_JalnoVia.SELTERIO.FigureCloud
                                 // A short read is taken as end of file; a file whose length is an
                                 // exact multiple of 64 KB ends with one zero-length read and
                                 // write.
-                                if (size < bytesReaded)
+                                if (size < bufferSize)
                                 {
                                     break;
                                 }
@@ -306,8 +301,7 @@ namespace Figure_JalnoVia.SELTERIO.FigureCloud
 		public static bool GMTStrParse(string gmtStr, out DateTime gmtTime)
 		{
 			CultureInfo enUS = new CultureInfo("en-US");
-			bool resp = DateTime.TryParseExact(gmtStr, "r", enUS, DateTimeStyles.None, out gmtTime);
-			return resp;
+			return DateTime.TryParseExact(gmtStr, "r", enUS, DateTimeStyles.None, out gmtTime);
 		}
 
         /// <summary>
@@ -319,20 +313,20 @@ namespace Figure_JalnoVia.SELTERIO.FigureCloud
             FileInfo fileInfo = new FileInfo(localFile);
             long fSize = fileInfo.Length;
 
-            string backUploadID = "";
-            string uploadID = get_uploadID(targetObject, ref backUploadID);
+            string stepErrMsg = "";
+            string uploadID = get_uploadID(targetObject, ref stepErrMsg);
             if (uploadID == "")
             {
-                errMsg = backUploadID;
+                errMsg = stepErrMsg;
                 return false;
             }
 
             long aliPartSize = 1024 * 1024 * 50;
             double fSizeDouble = Convert.ToDouble(fSize);
-            double extendDouble = Convert.ToDouble(aliPartSize);
+            double partSizeDouble = Convert.ToDouble(aliPartSize);
             // Part count rounds up, e.g. 1.2 GB = 1288490189 bytes over 52428800 gives 24.58, so
             // 25 parts with a short last one.
-            int partCount = Convert.ToInt32(Math.Ceiling(fSizeDouble / extendDouble));
+            int partCount = Convert.ToInt32(Math.Ceiling(fSizeDouble / partSizeDouble));
             string ETag = "";
 
             XmlDocument xml = new XmlDocument();
@@ -348,8 +342,8 @@ namespace Figure_JalnoVia.SELTERIO.FigureCloud
                 long aliPartEndPos = (i + 1) * aliPartSize - 1;
                 // The last part ends at the final byte rather than a full 50 MB boundary.
                 if (aliPartEndPos > fSize - 1) aliPartEndPos = fSize - 1;
-                backUploadID = "";
-                bool bResult = uploadPart(localFile, targetObject, uploadID, i, aliPartStartPos, aliPartEndPos, ref ETag, ref backUploadID);
+                stepErrMsg = "";
+                bool bResult = uploadPart(localFile, targetObject, uploadID, i, aliPartStartPos, aliPartEndPos, ref ETag, ref stepErrMsg);
 
                 if (!bResult)
                 {
@@ -358,7 +352,7 @@ namespace Figure_JalnoVia.SELTERIO.FigureCloud
                     repeatCount--;
                     if (repeatCount == 0)
                     {
-                        errMsg = backUploadID;
+                        errMsg = stepErrMsg;
                         return false;
                     }
                 }
@@ -389,14 +383,14 @@ namespace Figure_JalnoVia.SELTERIO.FigureCloud
             sr.Close();
             stream.Close();
 
-            backUploadID = "";
-            string completeUploadResult = completeUpload(targetObject, uploadID, fSize, xmlStr, ref backUploadID);
+            stepErrMsg = "";
+            completeUpload(targetObject, uploadID, fSize, xmlStr, ref stepErrMsg);
 
             // Only an error text reported by completeUpload counts as failure; its returned ETag
             // is not checked.
-            if (backUploadID != "")
+            if (stepErrMsg != "")
             {
-                errMsg = backUploadID;
+                errMsg = stepErrMsg;
                 return false;
             }
 			
@@ -409,14 +403,13 @@ namespace Figure_JalnoVia.SELTERIO.FigureCloud
             string actionOnObject = "uploads";
 
             string uploadUri = string.Format("{0}{1}{2}?{3}",
-                BaseURL, BaseURL.EndsWith("/") == true ? "" : "/", targetObject, actionOnObject);
+                BaseURL, BaseURL.EndsWith("/") ? "" : "/", targetObject, actionOnObject);
 
             HttpWebRequest req = (HttpWebRequest)WebRequest.Create(uploadUri);
-			if (BaseURL.ToLower().StartsWith("https", StringComparison.OrdinalIgnoreCase))
+			if (BaseURL.StartsWith("https", StringComparison.OrdinalIgnoreCase))
 			{
 				req.ProtocolVersion = HttpVersion.Version10;
 			}
-            string timeInfo = DateTime.Now.ToString();
             if (CookieInfo != null)
             {
                 req.Headers.Add("Cookie", CookieInfo);
@@ -499,14 +492,13 @@ namespace Figure_JalnoVia.SELTERIO.FigureCloud
 			}
 
             string uploadUri = string.Format("{0}{1}{2}?partNumber={3}&uploadId={4}",
-                BaseURL, BaseURL.EndsWith("/") == true ? "" : "/", targetObject, partNum + 1, uploadID);
+                BaseURL, BaseURL.EndsWith("/") ? "" : "/", targetObject, partNum + 1, uploadID);
 
             HttpWebRequest req = (HttpWebRequest)WebRequest.Create(uploadUri);
-			if (BaseURL.ToLower().StartsWith("https", StringComparison.OrdinalIgnoreCase))
+			if (BaseURL.StartsWith("https", StringComparison.OrdinalIgnoreCase))
 			{
 				req.ProtocolVersion = HttpVersion.Version10;
 			}
-            string timeInfo = DateTime.Now.ToString();
 
                 req.KeepAlive = false;
 
@@ -606,10 +598,10 @@ namespace Figure_JalnoVia.SELTERIO.FigureCloud
 				// The query begins "?&uploadId=", while the signed resource uses "?uploadId=";
 				// both must be kept as they are for the signature to match.
 				string uploadUri = string.Format("{0}{1}{2}?&uploadId={3}",
-                    BaseURL, BaseURL.EndsWith("/") == true ? "" : "/", targetObject, uploadID);
+                    BaseURL, BaseURL.EndsWith("/") ? "" : "/", targetObject, uploadID);
 
                 HttpWebRequest req = (HttpWebRequest)WebRequest.Create(uploadUri);
-                if (BaseURL.ToLower().StartsWith("https", StringComparison.OrdinalIgnoreCase))
+                if (BaseURL.StartsWith("https", StringComparison.OrdinalIgnoreCase))
                 {
                     req.ProtocolVersion = HttpVersion.Version10;
                 }			
@@ -621,7 +613,6 @@ namespace Figure_JalnoVia.SELTERIO.FigureCloud
                     req.Headers.Add("Cookie", CookieInfo);
                 }
 				
-                string timeInfo = DateTime.Now.ToString();
                 req.KeepAlive = false;
                 req.Date = DateTime.Parse(signatureDate);				
                 req.Method = "POST";
@@ -634,11 +625,11 @@ namespace Figure_JalnoVia.SELTERIO.FigureCloud
 
                 // The body is encoded with the system ANSI code page even though the XML declares
                 // UTF-8; ContentLength counts those bytes.
-                byte[] betyUptoXmlInfo = System.Text.Encoding.Default.GetBytes(uploadXml);
-                req.ContentLength = betyUptoXmlInfo.Length;
+                byte[] completeXmlBytes = System.Text.Encoding.Default.GetBytes(uploadXml);
+                req.ContentLength = completeXmlBytes.Length;
 
                 Stream dataStream = req.GetRequestStream();
-                dataStream.Write(betyUptoXmlInfo, 0, betyUptoXmlInfo.Length);
+                dataStream.Write(completeXmlBytes, 0, completeXmlBytes.Length);
                 dataStream.Close();
 
                 HttpWebResponse rsp = null;
@@ -733,19 +724,17 @@ namespace Figure_JalnoVia.SELTERIO.FigureCloud
         public int get_OBSInfo(ref string errMsg, int nType)
         {
             int nRet = 0;
-            string strGuidID = Guid.NewGuid().ToString("N");
             HttpWebRequest hwRQ = null;
             HttpWebResponse hwRP = null;
             Stream sReceive = null;
 
-            string strRespData = string.Empty;
             string strAccessKeyAndBucket = string.Empty;
             string[] arrAccessKeyAndBucket = null;
 
             try
             {
                 hwRQ = (HttpWebRequest)WebRequest.Create(_obsInfoURL);
-				if (BaseURL.ToLower().StartsWith("https", StringComparison.OrdinalIgnoreCase))
+				if (BaseURL.StartsWith("https", StringComparison.OrdinalIgnoreCase))
 				{
 					hwRQ.ProtocolVersion = HttpVersion.Version10;
 				}
@@ -760,7 +749,7 @@ namespace Figure_JalnoVia.SELTERIO.FigureCloud
 
                 hwRP = hwRQ.GetResponse() as HttpWebResponse;
                 sReceive = hwRP.GetResponseStream();
-                strRespData = get_httpResult(sReceive);
+                get_httpResult(sReceive);
 
                 // Credentials come back in response headers, not in the body; "bucket" is a
                 // comma-separated list chosen by index nType.
@@ -811,9 +800,8 @@ namespace Figure_JalnoVia.SELTERIO.FigureCloud
         {
             try
             {
-                string strGuidID = Guid.NewGuid().ToString("N");
                 HttpWebRequest hwRQ = (HttpWebRequest)WebRequest.Create(OBSSignatureURL);
-				if (BaseURL.ToLower().StartsWith("https", StringComparison.OrdinalIgnoreCase))
+				if (BaseURL.StartsWith("https", StringComparison.OrdinalIgnoreCase))
 				{
 					hwRQ.ProtocolVersion = HttpVersion.Version10;
 				}
@@ -824,7 +812,7 @@ namespace Figure_JalnoVia.SELTERIO.FigureCloud
                 }
 
                 hwRQ.Method = "POST";
-                hwRQ.ContentType = "application/x-www-form-urlencoded"; ;
+                hwRQ.ContentType = "application/x-www-form-urlencoded";
 
                 string strParamPostValue = "policy_pre=" + UrlCode.URLEncode(policy_head) + "&policy_next=" + UrlCode.URLEncode(policy_foot);
                 Stream reqStream = hwRQ.GetRequestStream();
@@ -833,7 +821,7 @@ namespace Figure_JalnoVia.SELTERIO.FigureCloud
                 reqStream.Close();
                 HttpWebResponse hwRP = hwRQ.GetResponse() as HttpWebResponse;
                 Stream sReceive = hwRP.GetResponseStream();
-                string strRespDate = get_httpResult(sReceive);
+                get_httpResult(sReceive);
 
                 string obsSignature = hwRP.Headers["Signature"];
                 // The server's signing time is handed back through the ref parameter and must be
@@ -868,17 +856,14 @@ namespace Figure_JalnoVia.SELTERIO.FigureCloud
             System.IO.Compression.GZipStream gzipStream = null;
             StreamReader reader = null;
 
-            string strRespData = string.Empty;
             byte[] postBytes = null;
-            byte[] postBytes2 = null;
             byte[] postBytes3 = null;
-            long postBytesCount = 0;
 
             try
             {
                 hwRQ = (HttpWebRequest)WebRequest.Create(BatchSignatureURL);
 
-                if (BaseURL.ToLower().StartsWith("https", StringComparison.OrdinalIgnoreCase))
+                if (BaseURL.StartsWith("https", StringComparison.OrdinalIgnoreCase))
                 {
                     hwRQ.ProtocolVersion = HttpVersion.Version10;
                 }
@@ -897,7 +882,6 @@ namespace Figure_JalnoVia.SELTERIO.FigureCloud
                 {
                     hwRQ.Headers.Add(HttpRequestHeader.ContentEncoding, "gzip");
                 }
-                postBytes3 = System.Text.Encoding.UTF8.GetBytes(signatureContent);
                 postBytes3 = System.Text.Encoding.UTF8.GetBytes(signatureContent);
 
                 if (useGzip)
@@ -974,12 +958,10 @@ namespace Figure_JalnoVia.SELTERIO.FigureCloud
         public int get_OSSInfo(ref string errMsg, int nType)
         {
             int nRet = 0;
-            string strGuidID = Guid.NewGuid().ToString("N");
             HttpWebRequest hwRQ = null;
             HttpWebResponse hwRP = null;
             Stream sReceive = null;
 
-            string strRespData = string.Empty;
             string strAccessKeyAndBucket = string.Empty;
             string[] arrAccessKeyAndBucket = null;
 
@@ -997,7 +979,7 @@ namespace Figure_JalnoVia.SELTERIO.FigureCloud
 
                 hwRP = hwRQ.GetResponse() as HttpWebResponse;
                 sReceive = hwRP.GetResponseStream();
-                strRespData = get_httpResult(sReceive);
+                get_httpResult(sReceive);
 
                 OBSAccessKeyId = hwRP.Headers["ID"];
 
