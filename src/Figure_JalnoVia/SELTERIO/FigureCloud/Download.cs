@@ -19,13 +19,13 @@ namespace Figure_JalnoVia.SELTERIO.FigureCloud
         {
             storagePath = "";
             string ossHost = RegistryHelper.GetRegistryData(Registry.LocalMachine, "SOFTWARE\\Figure\\oss", "Host");
-            string materolDownPath = RegistryHelper.GetRegistryData(Registry.LocalMachine, "SOFTWARE\\Figure\\oss", "materialDownPath");
+            string materialDownPath = RegistryHelper.GetRegistryData(Registry.LocalMachine, "SOFTWARE\\Figure\\oss", "materialDownPath");
             string fileId = ProtocolCmdLine.ossConfig.fileid;
             string fileName = ProtocolCmdLine.ossConfig.filename;
             string format = Path.GetExtension(fileName);
             try
             {
-                string url = ossHost + (ossHost.EndsWith("/") ? "" : "/") + materolDownPath + fileId.Substring(0, 2) + "/" + fileId + (format == "" ? ".gf" : format);
+                string url = ossHost + (ossHost.EndsWith("/") ? "" : "/") + materialDownPath + fileId.Substring(0, 2) + "/" + fileId + (format == "" ? ".gf" : format);
                 string path = Path.Combine(Program.tempPath, fileName == "" ? fileId + ".gf" : fileName);
                 using (WebClient client = new WebClient())
                 {

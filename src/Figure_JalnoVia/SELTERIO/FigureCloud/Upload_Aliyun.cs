@@ -30,14 +30,14 @@ namespace Figure_JalnoVia.SELTERIO.FigureCloud
                 string ossHost = RegistryHelper.GetRegistryData(Registry.LocalMachine, "SOFTWARE\\Figure\\oss", "Host");
                 string bucketName = RegistryHelper.GetRegistryData(Registry.LocalMachine, "SOFTWARE\\Figure\\oss", "BucketName");
                 string ossAccessKeyId = RegistryHelper.GetRegistryData(Registry.LocalMachine, "SOFTWARE\\Figure\\oss", "OSSAccessKeyId");
-                string materolDownPath = RegistryHelper.GetRegistryData(Registry.LocalMachine, "SOFTWARE\\Figure\\oss", "materialDownPath");
+                string materialDownPath = RegistryHelper.GetRegistryData(Registry.LocalMachine, "SOFTWARE\\Figure\\oss", "materialDownPath");
                 string thumbDownPath = RegistryHelper.GetRegistryData(Registry.LocalMachine, "SOFTWARE\\Figure\\oss", "thumbDownPath");
                 
                 // Objects go in a folder named by the first two characters of the file id; an id
                 // shorter than two characters throws and is shown as an exception.
-                string tempTwoFile = CurFileId.Substring(0, 2); //截取ID前两位
+                string fileIdFolder = CurFileId.Substring(0, 2); //截取ID前两位
 
-                string targetObject = materolDownPath + tempTwoFile + "/" + CurFileId;
+                string targetObject = materialDownPath + fileIdFolder + "/" + CurFileId;
                 // Joins the extension with exactly one dot, e.g. "pdf" and ".pdf" both give
                 // ".pdf"; empty or null falls back to ".gf".
                 targetObject = !string.IsNullOrEmpty(format) ?
@@ -59,11 +59,11 @@ namespace Figure_JalnoVia.SELTERIO.FigureCloud
                     return false;
                 }
 
-                string targetThumbObject = thumbDownPath + tempTwoFile + "/" + CurFileId + ".thumb";
+                string targetThumbObject = thumbDownPath + fileIdFolder + "/" + CurFileId + ".thumb";
 
                 // The material is already uploaded when this runs, so a thumbnail failure returns
                 // false with the material left in storage.
-                if (uploadThumb == true && !aliSdk.uploadFile(fileSrcThumb, targetThumbObject, null, ref errMsg))
+                if (uploadThumb && !aliSdk.uploadFile(fileSrcThumb, targetThumbObject, null, ref errMsg))
                 {
                     MessageBox.Show("Upload.WriteFile upload thumb faild: " + errMsg);
                     return false;
@@ -81,9 +81,7 @@ namespace Figure_JalnoVia.SELTERIO.FigureCloud
         public static bool WriteData()
         {
             string backContent = string.Empty;
-            string backContent2 = string.Empty;
             string postString = string.Empty;
-            string postString2 = string.Empty;
 
             string errMsg = string.Empty;
             string postUrl = string.Empty;
@@ -118,7 +116,7 @@ namespace Figure_JalnoVia.SELTERIO.FigureCloud
 
                 Json.Node_Object retObj = Json.Parse(backContent) as Json.Node_Object;
                 // A reply with success false shows the platform's refusal; no thumbnail is uploaded.
-                if (retObj["success"].AsBool() == false)
+                if (!retObj["success"].AsBool())
                 {
                     string str = (string)(retObj["info"] as Json.Node_ValueString);
                     MessageBox.Show("更新备课或资源出错: " + str);
@@ -137,9 +135,9 @@ namespace Figure_JalnoVia.SELTERIO.FigureCloud
                     string ossAccessKeyId = RegistryHelper.GetRegistryData(Registry.LocalMachine, "SOFTWARE\\Figure\\oss", "OSSAccessKeyId");
                     string thumbDownPath = RegistryHelper.GetRegistryData(Registry.LocalMachine, "SOFTWARE\\Figure\\oss", "thumbDownPath");
 
-                    string tempTwoFile = CurFileId.Substring(0, 2); //截取ID前两位
+                    string fileIdFolder = CurFileId.Substring(0, 2); //截取ID前两位
 
-                    string targetObject = thumbDownPath + tempTwoFile + "/" + CurFileId + ".thumb";
+                    string targetObject = thumbDownPath + fileIdFolder + "/" + CurFileId + ".thumb";
                     // This thumbnail is taken from the program's temp folder rather than from
                     // beside the source file, as it is in WriteFile.
                     string fileThumb = Program.tempPath + "\\" + CurFileId + ".thumb";
