@@ -11,7 +11,6 @@ namespace Figure_JalnoVia.SELTERIO.FigureCloud
         //校验文件
         public static bool IsValidFile(string filepath, string code)
         {
-            bool Result = false;
             MD5CryptoServiceProvider hash = new MD5CryptoServiceProvider();
             try
             {
@@ -25,23 +24,20 @@ namespace Figure_JalnoVia.SELTERIO.FigureCloud
                 String s = System.BitConverter.ToString(md5val);
                 s = s.Replace("-", "");
 
-                String s1 = code;
-                if (string.Equals(s1, s, StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(code, s, StringComparison.OrdinalIgnoreCase))
                 {
-                    Result = true;
-                    return Result;
+                    return true;
                 }
             }
-            catch (Exception er)
+            catch (Exception)
             {
-                return Result;
+                return false;
             }
-            return Result;
+            return false;
         }
         //创建文件
         public static bool CreateFilePath(string filepath)
         {
-            bool Result = false;
             try
             {
                 // Everything before the last backslash is the parent folder; a path with no
@@ -51,8 +47,7 @@ namespace Figure_JalnoVia.SELTERIO.FigureCloud
                 // An existing parent folder counts as success, and no folders are created.
                 if (System.IO.Directory.Exists(newfilepath))
                 {
-                    Result = true;
-                    return Result;
+                    return true;
                 }
                 string[] tmppath = newfilepath.Split(new char[] { '\\' });
                 newfilepath = "";
@@ -66,12 +61,11 @@ namespace Figure_JalnoVia.SELTERIO.FigureCloud
                         System.IO.Directory.CreateDirectory(newfilepath);
                     }
                 }
-                Result = true;
-                return Result;
+                return true;
             }
-            catch (Exception er)
+            catch (Exception)
             {
-                return Result;
+                return false;
             }
         }
 
@@ -80,13 +74,11 @@ namespace Figure_JalnoVia.SELTERIO.FigureCloud
          */
         public static bool CreateDirPath(string dirpath)
         {
-            bool Result = false;
             try
             {
                 if (System.IO.Directory.Exists(dirpath))
                 {
-                    Result = true;
-                    return Result;
+                    return true;
                 }
                 // Unlike CreateFilePath, the whole path is treated as folders, so its last segment
                 // is created as a directory too.
@@ -101,12 +93,11 @@ namespace Figure_JalnoVia.SELTERIO.FigureCloud
                     }
                 }
 
-                Result = true;
-                return Result;
+                return true;
             }
-            catch (Exception er)
+            catch (Exception)
             {
-                return Result;
+                return false;
             }
         }
         /// <summary>
@@ -125,7 +116,7 @@ namespace Figure_JalnoVia.SELTERIO.FigureCloud
                 //复制文件
                 System.IO.File.Copy(strSourceFilePath, strFileName, true);
             }
-            catch (Exception er)
+            catch (Exception)
             {
                 return false;
             }
