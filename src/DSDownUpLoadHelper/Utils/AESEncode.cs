@@ -25,13 +25,13 @@ namespace DSDownUpLoadHelper.Utils
         public static string Decrypt(string toDecrypt, string key)
         {
             byte[] keyArray = System.Text.Encoding.UTF8.GetBytes(key);
-            byte[] toEncryptArray = Convert.FromBase64String(toDecrypt);
+            byte[] toDecryptArray = Convert.FromBase64String(toDecrypt);
             RijndaelManaged rDel = new RijndaelManaged();
             rDel.Key = keyArray;
             rDel.Mode = CipherMode.ECB;
             rDel.Padding = PaddingMode.PKCS7;
             ICryptoTransform cTransform = rDel.CreateDecryptor();
-            byte[] resultArray = cTransform.TransformFinalBlock(toEncryptArray, 0, toEncryptArray.Length);
+            byte[] resultArray = cTransform.TransformFinalBlock(toDecryptArray, 0, toDecryptArray.Length);
             return System.Text.Encoding.UTF8.GetString(resultArray);
         }
     }
